@@ -38,22 +38,22 @@ namespace IDEBuild
 
             string[] lines = File.ReadAllLines(indexFilename);
 
-            bool keepScripts = false;
+            bool skipScripts = false;
             using (StreamWriter writer = new StreamWriter("temp"))
             {
                 foreach (var line in lines)
                 {
                     if (line.Trim().StartsWith(DSScriptMarker))
                     {
-                        if (!keepScripts)
+                        if (!skipScripts)
                         {
                             writer.WriteLine(DSScriptReplace);
                         }
-                        keepScripts = !keepScripts;
+                        skipScripts = !skipScripts;
                     }
                     else
                     {
-                        if (!keepScripts)
+                        if (!skipScripts)
                         {
                             if (line.IndexOf(IdeCSS) >= 0)
                             {
